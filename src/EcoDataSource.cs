@@ -50,6 +50,17 @@ namespace Elrevia.Data.Web.Eco
 		private OnScrollEvent FScroll;
 		private OnErrorEvent FError;
 
+		public EcoDataSource() {
+			FEcoHandles = new EcoHandleCollection();
+			FNavigationControls = new NameValueCollection();
+			FGoToListboxes = new ArrayList();
+			FLocateControlList = new ArrayList();
+			controls = new DBWebControlCollection();
+			pageStateManagerCollection = new EcoPageStateManagerCollection();
+			// What a grid's posted cell keys carry between the grid's id and the cell number.
+			FAspGridId = ":_ctl";
+		}
+
 		protected override void Dispose(bool disposing)
 		{
 			// The space is deactivated on dispose only in AutoUpdate mode, when every change has
@@ -1007,6 +1018,15 @@ namespace Elrevia.Data.Web.Eco
 			set {
 				FAutoUpdate = value;
 			}
+		}
+
+		/// <summary>
+		/// The ReferenceHandle at the top of the handle's root chain, or null.
+		/// </summary>
+		public ReferenceHandle GetRoot( ElementHandle handle ) {
+			while (EcoWebUtils.GetRootHandle(handle) != null)
+				handle = EcoWebUtils.GetRootHandle(handle);
+			return handle as ReferenceHandle;
 		}
 
 		/// <summary>
