@@ -172,7 +172,7 @@ namespace Elrevia.Data.Web.Eco
 						}
 						else {
 							//check root
-							ElementHandle aHandle = EcoWebUtils.GetRootHandle(ce.Component as ElementHandle);
+							ElementHandle aHandle = EcoWebUtils.GetRootHandle(this.EcoHandles[i]);
 							while (aHandle != null) {
 								if (aHandle == ce.Component) {
 									result = eRemoveBindingType.eClear_Property_Value;

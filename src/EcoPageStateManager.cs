@@ -1001,7 +1001,8 @@ namespace Elrevia.Data.Web.Eco
 					{
 						FCurrentRowHolder = AddDeletedToRowCount(DataMember, RowToSet); 
 					}
-					FCurrentRowHolder = getCurrentRow(DataMember);
+					else
+						FCurrentRowHolder = getCurrentRow(DataMember);
 					//
 					//  first, see if there are any rows.  If there are,
 					//  we can delete.  Otherwise, ignore
@@ -1027,6 +1028,11 @@ namespace Elrevia.Data.Web.Eco
 			{
 				UpdateApplicationState(handle, DataMember, ParentRow);
 			}
+
+			// Delete and undo change the handle's rows, so the row count follows them.
+			if (clientAction == ClientAction.Delete || clientAction == ClientAction.DeleteRow ||
+				clientAction == ClientAction.Undo || clientAction == ClientAction.UndoAll)
+				SetRowCount(DataMember, dataSourceAccess.GetPhysicalRowCount(page, handle));
 
 			// ResetCurrentRow also skips deleted rows and writes the result to the session.
 			if (FErrors.Count > 0)
@@ -1167,11 +1173,17 @@ namespace Elrevia.Data.Web.Eco
 			int iParentRow = -1;      // parent row in scenarios of detail table
 			int iColRowCount = -1;    // server-supplied row count to cross check from client
 
-			// Missing session values read as 0 here, because Convert.ToInt32 of null is 0.
+			// A missing row count or row index reads as 0, because Convert.ToInt32 of null is 0; a
+			// missing parent row or last row reads as -1.
 			iColRowCount = Convert.ToInt32(page.Session[DataMember + "RowCount"]);
 			FCurrentRowHolder = Convert.ToInt32(page.Session[DataMember  + "RowIndex"]);
-			iParentRow = Convert.ToInt32(page.Session[DataMember + "FirstParentRow"]);
-			int iLastLastRow = Convert.ToInt32(page.Session[DataMember + "LastRow"]);
+			iParentRow = GetValueFromSession(DataMember, "FirstParentRow");
+			int iLastLastRow = GetValueFromSession(DataMember, "LastRow");
+
+			// A detail with no parent row kept takes the row that its parent table showed.
+			CursorHandle parentCursor = EcoWebUtils.GetRootHandle(handle) as CursorHandle;
+			if (iParentRow == -1 && parentCursor != null)
+				iParentRow = getLastRow(EcoHandles.GetName(parentCursor.RootHandle));
 
 
 			//
@@ -1180,6 +1192,7 @@ namespace Elrevia.Data.Web.Eco
 			//  for any potential table after the change, whether it be the one posted
 			//  or another.
 			//
+			RemoveAggKeyForColumn(DataMember, "");
 			page.Session.Remove(DataMember + "_LastButtonSelected");
 			// Moves an insert started on the previous post to its second stage before this post's
 			// action is decided.
@@ -1187,8 +1200,7 @@ namespace Elrevia.Data.Web.Eco
 				SetInsertState(DataMember, InsertState.Initialized);
 
 			//
-			// null starting at client case occurred before and every now 
-			// and then logic fails, not sure why
+			// with no last row kept, the posted values belong to the current row
 			//
 			if (iLastLastRow == -1)
 				setLastRow(DataMember, FCurrentRowHolder);
