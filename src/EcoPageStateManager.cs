@@ -1294,7 +1294,7 @@ namespace Elrevia.Data.Web.Eco
 
 
 			// Detail cursor handles rooted on this handle follow the new current row.
-			UpdateCursorHandles(handle, FCurrentRowHolder);
+			UpdateCursorHandles(handle, getCurrentRow(DataMember));
 
 			clientAction = ClientAction.None;
 

@@ -150,6 +150,10 @@ namespace Elrevia.Data.Web.Eco.Tests
 			Assert.Equal(-1, page.DB.GetParentRow(page, "ehCustomers"));
 			Assert.Equal(7.0, b.Edit("ehOrders", "Amount", "7").Value("ehOrders", "Amount"));
 			Assert.Equal(10.0, b.Post("first", "x").Value("ehOrders", "Amount"));
+			b.Post("last", "x");
+			page = b.Post("del", "x");
+			Assert.Equal("Ann", page.Value("ehCustomers", "Name"));
+			Assert.Equal(2, page.Count("ehOrders"));
 		}
 
 		[Fact]
