@@ -1024,8 +1024,9 @@ namespace Elrevia.Data.Web.Eco
 		/// The ReferenceHandle at the top of the handle's root chain, or null.
 		/// </summary>
 		public ReferenceHandle GetRoot( ElementHandle handle ) {
-			while (EcoWebUtils.GetRootHandle(handle) != null)
-				handle = EcoWebUtils.GetRootHandle(handle);
+			ElementHandle root;
+			while ((root = EcoWebUtils.GetRootHandle(handle)) != null)
+				handle = root;
 			return handle as ReferenceHandle;
 		}
 
