@@ -644,7 +644,19 @@ namespace Elrevia.Data.Web.Eco
 
 		void IDBDataSource.DeleteUserXmlFile( Page page ) {}
 
+		/// <summary>
+		/// True when a detail handle rooted on a cursor over TableName's handle has rows for
+		/// TableName's current row; the cursor is moved onto that row.
+		/// </summary>
 		bool IDBDataSource.HasDetailRecords( Page page, string TableName ) {
+			ElementHandle handle = GetHandleForDataMember(page, TableName, true, false, true) as ElementHandle;
+			for (int i = 0; handle != null && i < FEcoHandles.Count; i++) {
+				if (this.ParentHandleForChild(FEcoHandles[i]) == handle) {
+					(EcoWebUtils.GetRootHandle(FEcoHandles[i]) as CursorHandle).Position = GetPageStateManager(page).getCurrentRow(TableName);
+					if (((IEcoPageStateManager)this).GetPhysicalRowCount(page, FEcoHandles[i]) > 0)
+						return true;
+				}
+			}
 			return false;
 		}
 
@@ -1106,8 +1118,8 @@ namespace Elrevia.Data.Web.Eco
 
 		/// <summary>
 		/// Moves each top-level handle's current row back onto the object that was current before,
-		/// in case the list changed between requests. Handles whose root is a cursor are skipped
-		/// because their row follows the parent row.
+		/// and sets its row count from its list, in case the list changed between requests.
+		/// Handles whose root is a cursor are skipped because their row follows the parent row.
 		/// </summary>
 		protected void CheckCurrentRows( Page page )
 		{
@@ -1117,6 +1129,7 @@ namespace Elrevia.Data.Web.Eco
 						string DataMember = this.EcoHandles.GetName(FEcoHandles[i]);
 						int currRow = GetPageStateManager(page).getCurrentRow(DataMember);
 						ArrayList lastRow = GetPageStateManager(page).GetCurrentObject(DataMember) as ArrayList;
+						GetPageStateManager(page).SetRowCount(DataMember, ((IEcoPageStateManager)this).GetPhysicalRowCount(page, this.FEcoHandles[i]));
 						if (currRow >= 0) {
 							if (!CheckCurrentRow(page, lastRow, this.FEcoHandles[i], DataMember, currRow)) {
 								FindCurrentObject(page, lastRow, this.FEcoHandles[i], DataMember);
@@ -1236,9 +1249,30 @@ namespace Elrevia.Data.Web.Eco
 			return columns.Length > 0;
 		}
 
+		/// <summary>
+		/// Returns the first row whose key columns, named in KeyFields and separated by ';', match
+		/// KeyValues in order by their text, or -1 when none does.
+		/// </summary>
 		protected int Locate( Page page, string TableName, string KeyFields, ArrayList KeyValues, bool CaseInsensitive, bool PartialKey ) {
-			GetHandleForDataMember(page, TableName, true, false, false);
+			ElementHandle handle = GetHandleForDataMember(page, TableName, true, false, false) as ElementHandle;
+			if (handle == null)
+				return -1;
 
+			string[] keyNames = KeyFields.Split(';');
+			StringComparison comparison = CaseInsensitive ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+			IList listData = handle;
+			for (int i = 0; i < listData.Count; i++) {
+				int col = 0;
+				for (; col < keyNames.Length; col++) {
+					Type DataType;
+					string rowString = Convert.ToString(((IEcoPageStateManager)this).GetColumnValue(page, handle, keyNames[col].Trim(), i, out DataType));
+					string keyString = Convert.ToString(KeyValues[col]);
+					if (PartialKey ? !rowString.StartsWith(keyString, comparison) : !String.Equals(rowString, keyString, comparison))
+						break;
+				}
+				if (col == keyNames.Length)
+					return i;
+			}
 			return -1;
 		}
 

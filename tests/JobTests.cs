@@ -142,6 +142,8 @@ namespace Elrevia.Data.Web.Eco.Tests
 			ShopPage page = b.Open();
 			Assert.Equal(2, page.Count("ehOrders"));
 			Assert.Equal("Ann10", page.Value("ehOrders", "Product"));
+			Assert.True(page.DB.HasDetailRecords(page, "ehCustomers"));
+			Assert.False(page.DB.HasDetailRecords(page, "ehOrders"));
 			page = b.Post("next", "x");
 			Assert.Equal(1, page.Count("ehOrders"));
 			Assert.Equal("Bob5", page.Value("ehOrders", "Product"));
@@ -151,6 +153,8 @@ namespace Elrevia.Data.Web.Eco.Tests
 			Assert.Equal(7.0, b.Edit("ehOrders", "Amount", "7").Value("ehOrders", "Amount"));
 			Assert.Equal(10.0, b.Post("first", "x").Value("ehOrders", "Amount"));
 			b.Post("last", "x");
+			page = b.Open();
+			Assert.False(page.DB.HasDetailRecords(page, "ehCustomers"));
 			page = b.Post("del", "x");
 			Assert.Equal("Ann", page.Value("ehCustomers", "Name"));
 			Assert.Equal(2, page.Count("ehOrders"));
@@ -211,6 +215,8 @@ namespace Elrevia.Data.Web.Eco.Tests
 			ShopPage page = b.Post("x", "y");
 			Assert.Equal(0, page.Row("ehCustomers"));
 			Assert.Equal("Bob", page.Value("ehCustomers", "Name"));
+			Assert.Equal(2, page.Count("ehCustomers"));
+			Assert.Equal("Cid", b.Post("last", "x").Value("ehCustomers", "Name"));
 		}
 
 		[Fact]
@@ -276,13 +282,22 @@ namespace Elrevia.Data.Web.Eco.Tests
 		}
 
 		[Fact]
-		public void ALocateRequestIsConsumedAndTheRowStays() {
+		public void ALocateControlMovesToTheFirstMatchingRowOrKeepsTheRow() {
 			Browser b = new Browser();
-			b.Register = p => p.DB.RegisterLocateControl("Name", new ArrayList { new TextBox { ID = "tbFind" } }, new Button { ID = "find" }, "ehCustomers");
+			b.Register = p => {
+				TextBox find = new TextBox { ID = "tbFind" };
+				p.DB.RegisterLocateControl("Name", new ArrayList { find }, new Button { ID = "find" }, "ehCustomers");
+				p.DB.RegisterLocateControl("Name", new ArrayList { find }, new Button { ID = "findCi" }, "ehCustomers", true);
+				p.DB.RegisterLocateControl("Name", new ArrayList { find }, new Button { ID = "findPart" }, "ehCustomers", false, true);
+				p.DB.RegisterLocateControl("Name;City", new ArrayList { find, new TextBox { ID = "tbCity" } }, new Button { ID = "find2" }, "ehCustomers");
+			};
 			b.Open();
-			b.Post("next", "x");
-			ShopPage page = b.Post("find", "x", "tbFind", "Cid", "next", "x");
-			Assert.Equal(1, page.Row("ehCustomers"));
+			Assert.Equal(2, b.Post("find", "x", "tbFind", "Cid", "next", "x").Row("ehCustomers"));
+			Assert.Equal(2, b.Post("find", "x", "tbFind", "ann").Row("ehCustomers"));
+			Assert.Equal(0, b.Post("findCi", "x", "tbFind", "ann").Row("ehCustomers"));
+			Assert.Equal(2, b.Post("findPart", "x", "tbFind", "Ci").Row("ehCustomers"));
+			Assert.Equal(2, b.Post("find2", "x", "tbFind", "Bob", "tbCity", "Bern").Row("ehCustomers"));
+			Assert.Equal(1, b.Post("find2", "x", "tbFind", "Bob", "tbCity", "Rome").Row("ehCustomers"));
 		}
 
 		[Fact]
