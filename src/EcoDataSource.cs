@@ -1204,8 +1204,9 @@ namespace Elrevia.Data.Web.Eco
 		}
 
 		/// <summary>
-		/// Activates the EcoSpace on first access. A handle with no root gives null. The flag and
-		/// cache parameters are not used here.
+		/// Activates the EcoSpace on first access. A handle with no root gives null. With
+		/// bLimitChildRows, a cursor over another handle of this data source is placed on that
+		/// handle's current row. The cache parameters are not used here.
 		/// </summary>
 		protected object GetHandleForDataMember( Page page, string DataMember, bool bLimitChildRows, bool bDontUseCache, bool bSetForeignKeys ) {
 			int index = this.IndexOfEcoDataMember(page, DataMember);
@@ -1215,6 +1216,10 @@ namespace Elrevia.Data.Web.Eco
 
 				if (EcoWebUtils.GetRootHandle(FEcoHandles[index]) == null)
 					return null;
+
+				CursorHandle cursor = EcoWebUtils.GetRootHandle(FEcoHandles[index]) as CursorHandle;
+				if (bLimitChildRows && cursor != null && FEcoHandles.IndexOf(cursor.RootHandle) >= 0)
+					cursor.Position = GetPageStateManager(page).getCurrentRow(FEcoHandles.GetName(cursor.RootHandle));
 
 				return FEcoHandles[index];
 			}

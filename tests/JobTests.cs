@@ -150,6 +150,9 @@ namespace Elrevia.Data.Web.Eco.Tests
 			Assert.Equal(1, page.DB.GetParentRow(page, "ehOrders"));
 			Assert.Equal(1, page.DB.GetFirstParentRow(page, "ehOrders"));
 			Assert.Equal(-1, page.DB.GetParentRow(page, "ehCustomers"));
+			page = b.Open();
+			Assert.Equal("Bob5", page.Value("ehOrders", "Product"));
+			Assert.Equal(5.0, page.DB.GetAggregateValue(page, "ehOrders", "Amount", AggType.Sum, false));
 			Assert.Equal(7.0, b.Edit("ehOrders", "Amount", "7").Value("ehOrders", "Amount"));
 			Assert.Equal(10.0, b.Post("first", "x").Value("ehOrders", "Amount"));
 			b.Post("last", "x");
