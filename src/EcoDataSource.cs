@@ -652,8 +652,8 @@ namespace Elrevia.Data.Web.Eco
 			ElementHandle handle = GetHandleForDataMember(page, TableName, true, false, true) as ElementHandle;
 			for (int i = 0; handle != null && i < FEcoHandles.Count; i++) {
 				if (this.ParentHandleForChild(FEcoHandles[i]) == handle) {
-					(EcoWebUtils.GetRootHandle(FEcoHandles[i]) as CursorHandle).Position = GetPageStateManager(page).getCurrentRow(TableName);
-					if (((IEcoPageStateManager)this).GetPhysicalRowCount(page, FEcoHandles[i]) > 0)
+					ElementHandle detail = GetHandleForDataMember(page, FEcoHandles.GetName(i), true, false, true) as ElementHandle;
+					if (((IEcoPageStateManager)this).GetPhysicalRowCount(page, detail) > 0)
 						return true;
 				}
 			}
