@@ -83,7 +83,7 @@ namespace Elrevia.Data.Web.Eco
 		}
 
 		[
-		DefaultValue(ErrorHtmlOption.Alert),
+		DefaultValue(ErrorHtmlOption.Display),
 		LocalizableCategoryAttribute("ErrorDlg")
 		]
 		public ErrorHtmlOption ErrorOption {
@@ -300,6 +300,7 @@ namespace Elrevia.Data.Web.Eco
 					lb.Items.Add(propDescs[col].Name);
 					if (propDescs[col].Name == oldValue) {
 						lb.SelectedIndex = lb.Items.Count - 1;
+						oldColumnIndex = lb.SelectedIndex;
 						found = true;
 					}
 				}
@@ -743,9 +744,8 @@ namespace Elrevia.Data.Web.Eco
 				result = cHandle.Position;
 				cHandle.Position = iParentRow;
 				manager.SetRowCount(DataMember, ((IEcoPageStateManager)this).GetPhysicalRowCount(manager.GetPage(), handle));
-				// The count is never negative, so this branch always sets row 0, even when the
-				// child list is empty.
-				if (manager.GetRowCount(DataMember) >= 0) {
+				// An empty child list has no current row.
+				if (manager.GetRowCount(DataMember) > 0) {
 					manager.setCurrentRow(DataMember, 0);
 				}
 				else {
@@ -1478,15 +1478,15 @@ namespace Elrevia.Data.Web.Eco
 		}
 		/// <summary>
 		/// After the apply handler runs, all undo entries on the first handle's service are
-		/// discarded by undoing them. Handlers must save before returning if the changes are to be
-		/// kept.
+		/// discarded without undoing them, so what the handler saved stays as it is. Changes that
+		/// the handler did not save stay in the objects and can no longer be undone.
 		/// </summary>
 		protected virtual void DoOnApplyChanges( Page page, WebControlEvent ApplyEvent ) {
 			if (FApplyChangesRequest != null) {
 				WebControlEventArgs e = new WebControlEventArgs(null);
 				FApplyChangesRequest(this, e);
-				if (this.FEcoHandles.Count > 0)
-					((IEcoPageStateManager)this).UndoAllChanges(page, FEcoHandles[0]);
+				if (this.FEcoHandles.Count > 0 && !FAutoUpdate)
+					((IUndoService)FEcoHandles[0].GetEcoService(typeof(IUndoService))).ClearAllUndoBlocks();
 
 			}
 		}

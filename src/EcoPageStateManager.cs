@@ -277,14 +277,16 @@ namespace Elrevia.Data.Web.Eco
 
 			for (int i = 0; i < pdc.Count; i++)
 			{
-				// Byte and char arrays are left out, so the list positions do not match the
-				// descriptor positions when such columns exist.
+				// Byte and char arrays are kept as null, so the list positions match the
+				// descriptor positions.
 				if ((pdc[i].PropertyType != System.Type.GetType("System.Byte[]")) &&
 					pdc[i].PropertyType != System.Type.GetType("System.Char[]"))
 				{
 					System.Type t;
 					returnArray.Add(dataSourceAccess.GetColumnValue(page, handle, pdc[i].Name, iRow, out t));
 				}
+				else
+					returnArray.Add(null);
 			}
 			
 
@@ -1076,7 +1078,8 @@ namespace Elrevia.Data.Web.Eco
 			{
 				if ((rowCount - GetDeleteCount(DataMember, -1) == 0))
 					clientAction = ClientAction.NoAction;  // deletion of only record possible
-				clientAction = ClientAction.Delete;
+				else
+					clientAction = ClientAction.Delete;
 			}
 			else if (ClassUtils.PostCollectionHasValue(postCollection, DataMember, "Insert"))
 			{
@@ -1086,9 +1089,11 @@ namespace Elrevia.Data.Web.Eco
 					// we can't insert until being inseted data brings us back into index
 					clientAction = ClientAction.NoAction;  
 				}
-
-				clientAction = ClientAction.Insert;
-				bNewRow = true;
+				else
+				{
+					clientAction = ClientAction.Insert;
+					bNewRow = true;
+				}
 			}
 			else if (ClassUtils.PostCollectionHasValue(postCollection, DataMember, "Undo"))
 				clientAction = ClientAction.Undo;
@@ -1105,8 +1110,8 @@ namespace Elrevia.Data.Web.Eco
 			{
 				if ((rowCount - GetDeleteCount(DataMember, -1) == 0))
 					clientAction = ClientAction.NoAction;  // deletion of only record possible
-
-				clientAction = ClientAction.DeleteRow;
+				else
+					clientAction = ClientAction.DeleteRow;
 				RowToSet = Convert.ToInt32(postCollection[DataMember + ":_DeleteRow"]);
 			}
 			else if (ClassUtils.PostCollectionHasValue(postCollection, DataMember, "_CancelChange"))
@@ -1149,9 +1154,9 @@ namespace Elrevia.Data.Web.Eco
 						{
 							(relativeHandle as CursorHandle).Position = currentRow;
                             // Each detail handle driven by this root gets a fresh count and is
-                            // placed on row 0, or -1 when the count is negative.
-                            FRowCount[i] = dataSourceAccess.GetPhysicalRowCount(page, handle);
-							if (FRowCount[i] >= 0)
+                            // placed on row 0, or -1 when it has no rows.
+                            FRowCount[i] = dataSourceAccess.GetPhysicalRowCount(page, EcoHandles[i]);
+							if (FRowCount[i] > 0)
 								FCurrentRow[i] = 0;
 							else
 								FCurrentRow[i] = -1;
@@ -1474,8 +1479,7 @@ namespace Elrevia.Data.Web.Eco
 
 		protected bool GridColumnNotUsed(PropertyDescriptor pd)
 		{
-			// The string tested is the descriptor's own type name, not the property type.
-			string propType = pd.GetType().ToString();
+			string propType = pd.PropertyType.ToString();
 			return (UnwritableColumn(propType) ||
 				(propType.IndexOf("System.Char[]") >= 0));
 		}
@@ -2129,7 +2133,7 @@ namespace Elrevia.Data.Web.Eco
 				{
 					System.Type t;
 					o = dataSourceAccess.GetColumnValue(page, handle, ColumnName, i, out t);
-					if ((o != null) || (!ignoreNull))
+					if (((o != null) && !(o is System.DBNull)) || (!ignoreNull))
 					{
 						if (ret == null)
 						{

@@ -55,7 +55,7 @@ namespace Elrevia.Eco.Handles
 					return;
 				FExtents.Clear();
 				FIds.Clear();
-				FUndoService.Clear();
+				FUndoService.ClearAllUndoBlocks();
 				FDirtyListService.Clear();
 				FActive = value;
 				if (value)

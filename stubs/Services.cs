@@ -17,6 +17,7 @@ namespace Elrevia.Eco.Services
 		IList UndoList { get; }
 		void StartUndoBlock();
 		void UndoLatest();
+		void ClearAllUndoBlocks();
 	}
 
 	public interface IDirtyListService
@@ -31,7 +32,8 @@ namespace Elrevia.Eco.Services
 
 	/// <summary>
 	/// Each change records how to revert it in the open block; StartUndoBlock closes that block when it
-	/// holds entries, and UndoLatest reverts the newest block.
+	/// holds entries, UndoLatest reverts the newest block, and ClearAllUndoBlocks drops every block
+	/// without reverting it.
 	/// </summary>
 	internal class UndoService : IUndoService
 	{
@@ -65,7 +67,7 @@ namespace Elrevia.Eco.Services
 			FOpenBlock.Add(revert);
 		}
 
-		internal void Clear() {
+		public void ClearAllUndoBlocks() {
 			FOpenBlock.Clear();
 			FClosedBlocks.Clear();
 		}

@@ -19,8 +19,16 @@ namespace Elrevia.Data.Web.Eco.Tests
 	public class Customer
 	{
 		public string Name { get; set; }
+		public byte[] Photo { get; set; }
 		public string City { get; set; }
 		public List<Order> Orders { get; } = new List<Order>();
+
+		/// <summary>
+		/// The first order's amount, or a database null for a customer without orders.
+		/// </summary>
+		public object FirstAmount {
+			get { return Orders.Count > 0 ? (object)Orders[0].Amount : DBNull.Value; }
+		}
 	}
 
 	public class Order
@@ -59,8 +67,11 @@ namespace Elrevia.Data.Web.Eco.Tests
 					Session["space"] = new ShopSpace();
 				rhRoot.EcoSpace = (EcoSpace)Session["space"];
 			}
+			if (browser.DetailFirst)
+				Source.EcoHandles.Add(ehOrders);
 			Source.EcoHandles.Add(ehCustomers);
-			Source.EcoHandles.Add(ehOrders);
+			if (!browser.DetailFirst)
+				Source.EcoHandles.Add(ehOrders);
 		}
 
 		public IDBDataSource DB {
@@ -86,6 +97,10 @@ namespace Elrevia.Data.Web.Eco.Tests
 	public class Browser
 	{
 		public readonly bool AutoUpdate;
+		/// <summary>
+		/// The pages list the orders' handle before the customers'.
+		/// </summary>
+		public bool DetailFirst;
 		private readonly HttpSessionStateContainer FSession;
 
 		static Browser() {

@@ -161,6 +161,10 @@ namespace Elrevia.Data.Web.Eco.Tests
 			page = b.Post("del", "x");
 			Assert.Equal("Ann", page.Value("ehCustomers", "Name"));
 			Assert.Equal(2, page.Count("ehOrders"));
+
+			b = new Browser { DetailFirst = true };
+			b.Open();
+			Assert.Equal(1, b.Post("next", "x").Count("ehOrders"));
 		}
 
 		[Fact]
@@ -172,6 +176,7 @@ namespace Elrevia.Data.Web.Eco.Tests
 			Assert.Equal(15.0, agg(AggType.Avg, false));
 			Assert.Equal(2, agg(AggType.Count, false));
 			Assert.Equal(10.0, agg(AggType.Min, false));
+			Assert.Equal(5.0, page.DB.GetAggregateValue(page, "ehCustomers", "FirstAmount", AggType.Min, true));
 			Assert.Equal(20.0, agg(AggType.Max, false));
 
 			page = b.Edit("ehOrders", "Amount", "");
@@ -282,6 +287,9 @@ namespace Elrevia.Data.Web.Eco.Tests
 			Assert.Equal(eRemoveBindingType.eClear_Property_Value, design.UpdateControlForRemoved(control, new ComponentEventArgs(page.ehOrders)));
 			Assert.Null(control.TableName);
 			Assert.Equal(eRemoveBindingType.eRemove_Binding, design.UpdateControlForRemoved(control, new ComponentEventArgs(page.Source)));
+
+			page.Source.ErrorOption = ErrorHtmlOption.Alert;
+			Assert.True(TypeDescriptor.GetProperties(page.Source)["ErrorOption"].ShouldSerializeValue(page.Source));
 		}
 
 		[Fact]

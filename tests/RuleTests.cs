@@ -96,6 +96,7 @@ namespace Elrevia.Data.Web.Eco.Tests
 			b.Edit("ehCustomers", "City", "Paris");
 			ShopPage page = b.Post("apply", "x");
 			Assert.Equal("Ann/Paris,Bob/Rome,Cid/Bern", Shop.Stored());
+			Assert.Equal("Paris", page.Value("ehCustomers", "City"));
 			Assert.False(page.DB.HasDelta(page, "ehCustomers"));
 		}
 
