@@ -506,7 +506,7 @@ namespace Elrevia.Data.Web.Eco
 				//
 				//  check for the bounds
 				//
-				if (FRowCount[i] >= 0)
+				if (FRowCount[i] > 0)
 				{
 					if (FCurrentRow[i] < 0)
 						FCurrentRow[i] = 0; // assume the beginning

@@ -158,6 +158,7 @@ namespace Elrevia.Data.Web.Eco.Tests
 			b.Post("last", "x");
 			page = b.Open();
 			Assert.False(page.DB.HasDetailRecords(page, "ehCustomers"));
+			Assert.Equal(-1, page.Row("ehOrders"));
 			page = b.Post("del", "x");
 			Assert.Equal("Ann", page.Value("ehCustomers", "Name"));
 			Assert.Equal(2, page.Count("ehOrders"));
