@@ -1154,12 +1154,12 @@ namespace Elrevia.Data.Web.Eco
 						{
 							(relativeHandle as CursorHandle).Position = currentRow;
                             // Each detail handle driven by this root gets a fresh count and is
-                            // placed on row 0, or -1 when it has no rows.
-                            FRowCount[i] = dataSourceAccess.GetPhysicalRowCount(page, EcoHandles[i]);
+                            // placed on row 0, or -1 when it has no rows, in the session too.
+                            SetRowCount(EcoHandles.GetName(i), dataSourceAccess.GetPhysicalRowCount(page, EcoHandles[i]));
 							if (FRowCount[i] > 0)
-								FCurrentRow[i] = 0;
+								setCurrentRow(EcoHandles.GetName(i), 0);
 							else
-								FCurrentRow[i] = -1;
+								setCurrentRow(EcoHandles.GetName(i), -1);
 						}
 					}
 				}

@@ -166,6 +166,7 @@ namespace Elrevia.Data.Web.Eco.Tests
 			b = new Browser { DetailFirst = true };
 			b.Open();
 			Assert.Equal(1, b.Post("next", "x").Count("ehOrders"));
+			Assert.Equal(1, b.Open().Count("ehOrders"));
 		}
 
 		[Fact]
