@@ -1152,14 +1152,9 @@ namespace Elrevia.Data.Web.Eco
 						ElementHandle rootHandle = EcoWebUtils.GetRootHandle(relativeHandle);
 						if (rootHandle == handle)
 						{
-							(relativeHandle as CursorHandle).Position = currentRow;
-                            // Each detail handle driven by this root gets a fresh count and is
-                            // placed on row 0, or -1 when it has no rows, in the session too.
-                            SetRowCount(EcoHandles.GetName(i), dataSourceAccess.GetPhysicalRowCount(page, EcoHandles[i]));
-							if (FRowCount[i] > 0)
-								setCurrentRow(EcoHandles.GetName(i), 0);
-							else
-								setCurrentRow(EcoHandles.GetName(i), -1);
+							// Moves each detail handle driven by this root onto the new row and resets
+							// its count and current row, in the session too.
+							dataSourceAccess.CheckParentRow(this, EcoHandles[i], EcoHandles.GetName(i), currentRow);
 						}
 					}
 				}
