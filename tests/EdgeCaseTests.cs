@@ -8,11 +8,11 @@ using Xunit;
 namespace Elrevia.Data.Web.Eco.Tests
 {
 	/// <summary>
-	/// The rules the jobs rest on.
+	/// The edge cases that navigation, posts, apply and undo rest on.
 	/// </summary>
-	public class RuleTests
+	public class EdgeCaseTests
 	{
-		public RuleTests() {
+		public EdgeCaseTests() {
 			Shop.Seed();
 		}
 

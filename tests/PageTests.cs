@@ -11,11 +11,11 @@ using WinForms = System.Windows.Forms;
 namespace Elrevia.Data.Web.Eco.Tests
 {
 	/// <summary>
-	/// One test a job, each request a new page over one session.
+	/// What a page does through the data source, each request a new page over one session.
 	/// </summary>
-	public class JobTests
+	public class PageTests
 	{
-		public JobTests() {
+		public PageTests() {
 			Shop.Seed();
 		}
 
