@@ -156,9 +156,7 @@ namespace Elrevia.Data.Web.Eco
 			eRemoveBindingType result = 0;
 
 			if (webControl != null) {
-				EcoDataSource dataSource = this;
-
-				if (ce.Component == dataSource) {
+				if (ce.Component == this) {
 					result = eRemoveBindingType.eRemove_Binding;
 				}
 				else if (ce.Component is ElementHandle) {
@@ -188,8 +186,6 @@ namespace Elrevia.Data.Web.Eco
 		}
 
 		bool IDBDataSourceDesign.UpdateParentControl( IDBWebDataLink webControl, System.ComponentModel.Design.ComponentChangedEventArgs ce ) {
-			EcoDataSource dataSource = this;
-
 			if (ce.Component == null || ce.Member == null || ClassUtils.IsEmpty(ce.Member.Name))
 				return false;
 
@@ -197,7 +193,7 @@ namespace Elrevia.Data.Web.Eco
 
 			// A rename reassigns DBDataSource, which can reset TableName, so the old value is
 			// restored afterwards.
-			if (ce.Component == dataSource || ce.Component == this.DataSource) {
+			if (ce.Component == this || ce.Component == this.DataSource) {
 				if (PropertyName == "Name") {
 					object value = DU.GetPropertyValue(webControl, "TableName");
 					DU.SetPropertyValue(webControl, "DBDataSource", ce.Component);
@@ -669,7 +665,7 @@ namespace Elrevia.Data.Web.Eco
 			EcoPageStateManager manager = this.pageStateManagerCollection.FindPageStateManager(page);
 			if (manager == null) {
 				manager = new EcoPageStateManager(page, this, FAspGridId);
-				((ArrayList)pageStateManagerCollection).Add(manager);
+				pageStateManagerCollection.Add(manager);
 				if (ClassUtils.IsDesignTime(page)) {
 					this.EcoHandles.PageStateManager = manager;
 				}
@@ -801,12 +797,9 @@ namespace Elrevia.Data.Web.Eco
 		}
 
 		object IEcoPageStateManager.GetColumnValue( Page page, string TableName, string ColumnName, int iRow, out Type DataType ) {
-			object result = null;
 			ElementHandle handle = ((IDBDataSource)this).GetTableOrView(page, TableName) as ElementHandle;
 
-			result = ((IEcoPageStateManager)this).GetColumnValue(page, handle, ColumnName, iRow, out DataType);
-			return result;
-
+			return ((IEcoPageStateManager)this).GetColumnValue(page, handle, ColumnName, iRow, out DataType);
 		}
 
 		/// <summary>
@@ -829,7 +822,7 @@ namespace Elrevia.Data.Web.Eco
 			PropertyDescriptor pd = pds[ColumnName];
 			DataType = pd.PropertyType;
 			IObject anObject = handle.Element.GetAsCollection()[iRow] as IObject;
-			return pd.GetValue(handle.RenderElement(anObject as IElement));
+			return pd.GetValue(handle.RenderElement(anObject));
 		}
 
 		PropertyDescriptorCollection IEcoPageStateManager.GetPropertyDescriptors( object o ) {
@@ -878,7 +871,7 @@ namespace Elrevia.Data.Web.Eco
 
 					if (aValue != null) {
 						if (!(aValue is DBWebControl)) {
-							if (aValue == ((EcoDataSource)this)) {
+							if (aValue == this) {
 								this.FDataSourceName = aField.Name;
 								return;
 							}
@@ -992,8 +985,7 @@ namespace Elrevia.Data.Web.Eco
 		}
 
 		protected int GetDeleteOrInsertCountFromSession( Page page, string TableName, int iToRow, string KeyType ) {
-			int result = 0;
-			return result;
+			return 0;
 		}
 
 		/// <summary>
