@@ -206,8 +206,7 @@ namespace Elrevia.Data.Web.Eco
 		/// </summary>
 		public bool GetPageFieldsWritten()
 		{
-			bool retVal = false;
-			retVal = FHiddenRowsSet;
+			bool retVal = FHiddenRowsSet;
 			FHiddenRowsSet = true;
 			return retVal;
 		}
@@ -1673,9 +1672,9 @@ namespace Elrevia.Data.Web.Eco
 			PropertyDescriptorCollection pdc = dataSourceAccess.GetPropertyDescriptors(handle);
 
 			// if there is valid rowsets then try to update them.
-			int iCurrentRow = dataSourceAccess.GetPhysicalRowCount(page, handle);
-			// With no physical rows nothing is written. The variable holds a row count, not a row.
-			if (iCurrentRow > 0)
+			int iRowCount = dataSourceAccess.GetPhysicalRowCount(page, handle);
+			// With no physical rows nothing is written.
+			if (iRowCount > 0)
 			{
 				try
 				{
@@ -1756,7 +1755,7 @@ namespace Elrevia.Data.Web.Eco
 		{
 			// The message is only cut at " at System." when that text begins after position 15.
 			// Cutting uses finalPos - 1, so the character just before the marker is dropped too.
-			int iStarPosition = 15;
+			int iStartPosition = 15;
 
 
 			if (UpdateKey != "")
@@ -1768,7 +1767,7 @@ namespace Elrevia.Data.Web.Eco
 			//  cut the message off at the first "at System." stack frame
 			//
 			int finalPos = errorMsg.IndexOf(AtSysError);
-			if (finalPos > iStarPosition)
+			if (finalPos > iStartPosition)
 				errorMsg = errorMsg.Substring(0, finalPos - 1);
 
 			//
@@ -1803,24 +1802,24 @@ namespace Elrevia.Data.Web.Eco
 			// Each message becomes one row.
 			DataTable errorTable = new DataTable();
 
-			string sVerb;
+			string sTitle;
 			if (bWarnings)
 			{
 				if (FWarnings.Count > 1)
-					sVerb = BdwResources.GetString("WarningText");
+					sTitle = BdwResources.GetString("WarningText");
 				else
-					sVerb = BdwResources.GetString("OneWarningText");
+					sTitle = BdwResources.GetString("OneWarningText");
 			}
 			else
 			{
 				if (FErrors.Count > 1)
-					sVerb = BdwResources.GetString("ErrorsText");
+					sTitle = BdwResources.GetString("ErrorsText");
 				else
-					sVerb = BdwResources.GetString("OneErrorText");
+					sTitle = BdwResources.GetString("OneErrorText");
 			}
 
 
-			errorTable.Columns.Add(sVerb, Type.GetType("System.String")); // title
+			errorTable.Columns.Add(sTitle, Type.GetType("System.String")); // title
 
 			// build up header colums and types (will be the same for all rows)	
 
